@@ -16,6 +16,7 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         // Socket
         private Socket m_connectSocket;
         private IPEndPoint m_remoteEndPoint;
+        private IPEndPoint m_localEndPoint;
         // Buffer manager
         private SocketAsyncBuffer m_bufferManager;
         private SocketAsyncEventArgsPool m_readWritePool;
@@ -199,7 +200,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 m_connectSocket = new Socket(m_remoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 // The local endpoint is bound before ConnectAsync, so the connection leaves from
                 // that address and port.
-                m_connectSocket.Bind(new IPEndPoint(IPAddress.Parse(localIp), localPort));
+                m_localEndPoint = new IPEndPoint(IPAddress.Parse(localIp), localPort);
+                m_connectSocket.Bind(m_localEndPoint);
 
                 Connect(null);
 
@@ -235,6 +237,18 @@ namespace Torlero.CSharp.Common.Communication.Tcp
 
             try
             {
+                if (connectEventArg.LastOperation == SocketAsyncOperation.Connect)
+                {
+                    // A socket whose connect failed cannot connect again, so a retry takes a new
+                    // one, bound again to the local endpoint that the second Start gave.
+                    lock (m_lock)
+                    {
+                        if (m_disposed) return;
+                        m_connectSocket.Close();
+                        m_connectSocket = new Socket(m_remoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                        if (m_localEndPoint != null) m_connectSocket.Bind(m_localEndPoint);
+                    }
+                }
                 //异步连接 如果该接口以同步方式操作，则返回值为TRUE,完成异步操作，处理负责当前请求的I/O完成端口上的I/O完成数据包，调用回调函数。
                 if (!m_connectSocket.ConnectAsync(connectEventArg)) ProcessConnect(connectEventArg);
             }
@@ -250,8 +264,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         /// <param name="e"></param>
         private void OnConnectCompleted(object sender, SocketAsyncEventArgs e)
         {
-            // Retries after 3 s with the same socket and args. Thread.Sleep holds the thread that
-            // raised the completion for that time.
+            // Retries after 3 s with a new socket and the same args. Thread.Sleep holds the thread
+            // that raised the completion for that time.
             if (e.SocketError != SocketError.Success)
             {
                 m_dataHandler.OnStatusReport(String.Format("[ error ] Connect to {0} failed, reconnect later...", e.RemoteEndPoint), ID);
@@ -359,7 +373,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                     return;
                 }
 
-                if (e.SocketError != SocketError.Success)
+                // A receive of 0 bytes means the server has closed its end.
+                if (e.SocketError != SocketError.Success || e.BytesTransferred == 0)
                 {
                     //异常断开连接处理
                     Disconnect();

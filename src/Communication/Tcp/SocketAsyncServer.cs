@@ -245,8 +245,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 Socket theSocket = e.UserToken as Socket;
                 
                 // Closing returns the client's args and buffer slot and releases its connection
-                // slot.
-                if(e.SocketError != SocketError.Success)
+                // slot. A receive of 0 bytes means the client has closed its end.
+                if(e.SocketError != SocketError.Success || e.BytesTransferred == 0)
                 {
                     //异常断开处理;
                     CloseClientSocket(theSocket);
