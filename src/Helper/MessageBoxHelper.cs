@@ -72,13 +72,14 @@ namespace Torlero.CSharp.Common.Helper
 
             /// <summary>
             /// getTime is in seconds, so 3 gives an Interval of 3000 ms. Each call replaces the
-            /// stored timer with a new one and wires the tick handler to it.
+            /// stored timer with a new one, wires the tick handler to it and starts it.
             /// </summary>
             public void StartKiller(int getTime)
             {
                 this.setTimer = new System.Windows.Forms.Timer();
                 this.setTimer.Interval = getTime * 1000;
                 this.setTimer.Tick += this.SetTimer_Tick;
+                this.setTimer.Start();
             }
 
             /// <summary>

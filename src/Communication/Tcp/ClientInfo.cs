@@ -8,7 +8,7 @@ namespace Torlero.CSharp.Common.Communication.Tcp
     /// One connection's args objects and its send queue. SendEvent is signalled while no send is
     /// running.
     /// </summary>
-    public class ClientInfo
+    internal class ClientInfo
     {
         private readonly ConcurrentQueue<byte[]> m_sendQueue = new ConcurrentQueue<byte[]>();
 
