@@ -4,8 +4,12 @@
 It speaks as much of TDS 7.4 (MS-TDS) as System.Data.SqlClient under Mono uses for ExecuteScalar
 and SqlBulkCopy, keeps its tables in an in-memory SQLite database, and applies the identity rules
 of SQL Server with the messages of a Chinese-language server (errors 8102 and 8107).
+A datetime parameter is stored as text "yyyy-MM-dd HH:mm:ss.fff"; a decimal keeps the 15
+significant digits that SQLite's NUMERIC affinity keeps.
 Usage: tds_server.py PORT   (listens on 127.0.0.1; any login is accepted)
 """
+import datetime
+import decimal
 import re
 import socketserver
 import sqlite3
@@ -133,29 +137,35 @@ def read_type(b, p, in_metadata):
     p += 1
     if t in FIXED:
         return (t, FIXED[t]), p
-    if t in (0x26, 0x68, 0x6D):  # INTN, BITN, FLTN
+    if t in (0x26, 0x68, 0x6D, 0x6F):  # INTN, BITN, FLTN, DATETIMN
         return (t, b[p]), p + 1
+    if t in (0x6A, 0x6C):  # DECIMALN, NUMERICN: length, precision, scale; the scale is kept
+        return (t, b[p + 2]), p + 3
     if t in (0xE7, 0xEF, 0xA7, 0xAF):  # NVARCHAR, NCHAR, VARCHAR, CHAR
         return (t, u16(b, p)), p + 7
     if t in (0xA5, 0xAD):  # VARBINARY, BINARY
         return (t, u16(b, p)), p + 2
     if t in (0x22, 0x23, 0x63):  # IMAGE, TEXT, NTEXT
         p += 4 + (0 if t == 0x22 else 5)
-        if in_metadata:
-            for _ in range(b[p]):
-                p += 2 + 2 * u16(b, p + 1)
-            p += 1
+        if in_metadata:  # the table name of a bulk load, as one US_VARCHAR
+            p += 2 + 2 * u16(b, p)
         return (t, 0), p
     raise SqlError(50000, "tds_server: unsupported type 0x%02x" % t)
 
 
-def decode(t, data):
+def decode(t, data, scale=0):
     if t in (0xE7, 0xEF, 0x63):
         return data.decode("utf-16-le")
     if t in (0xA7, 0xAF, 0x23):
         return data.decode("cp1252")
     if t in (0xA5, 0xAD, 0x22):
         return bytes(data)
+    if t == 0x6F:  # days since 1900-01-01, then 1/300 s since midnight
+        days, ticks = struct.unpack("<iI", data)
+        when = datetime.datetime(1900, 1, 1) + datetime.timedelta(days=days, milliseconds=round(ticks * 10 / 3))
+        return when.strftime("%Y-%m-%d %H:%M:%S.%f")[:23]
+    if t in (0x6A, 0x6C):  # a sign byte (1 for positive), then the integer of scale decimal places
+        return str(decimal.Decimal("%s%de-%d" % ("" if data[0] else "-", int.from_bytes(data[1:], "little"), scale)))
     if t in (0x6D, 0x3E, 0x3B):
         return struct.unpack("<d" if len(data) == 8 else "<f", data)[0]
     return int.from_bytes(data, "little", signed=t not in (0x30, 0x32, 0x68))
@@ -165,9 +175,9 @@ def read_value(b, p, ti, in_row):
     t, size = ti
     if t in FIXED:
         return decode(t, b[p:p + size]), p + size
-    if t in (0x26, 0x68, 0x6D):
+    if t in (0x26, 0x68, 0x6D, 0x6F, 0x6A, 0x6C):
         n = b[p]
-        return (decode(t, b[p + 1:p + 1 + n]) if n else None), p + 1 + n
+        return (decode(t, b[p + 1:p + 1 + n], size) if n else None), p + 1 + n
     if t in (0x22, 0x23, 0x63):
         if in_row:  # text pointer and timestamp come first in a row
             if b[p] == 0:

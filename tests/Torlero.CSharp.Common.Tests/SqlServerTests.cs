@@ -148,23 +148,27 @@ namespace Torlero.CSharp.Common.Tests
         [Fact]
         public void BulkCopy_KeepsIdentityValuesAndSwitchesIdentityInsertOff()
         {
-            CreateTable("KeepA");
+            Scalar("create table dbo.[KeepA] (Id int IDENTITY(1,1) PRIMARY KEY, Code int, Name nvarchar(50), Photo image)");
             CreateTable("KeepB");
             var dt = new DataTable();
             dt.Columns.Add("Id", typeof(int));
             dt.Columns.Add("Code", typeof(int));
             dt.Columns.Add("Name", typeof(string));
-            dt.Rows.Add(41, 1, "x");
+            dt.Columns.Add("Photo", typeof(byte[]));
+            dt.Rows.Add(41, 1, "x", new byte[] { 1, 2, 3 });
 
             SqlSyncHelper.BulkCopy(m_conn, dt, "KeepA", true);
 
             Assert.Equal("x", Scalar("select Name from dbo.[KeepA] where Id = 41"));
+            Assert.Equal(new byte[] { 1, 2, 3 }, Scalar("select Photo from dbo.[KeepA] where Id = 41"));
             // IDENTITY_INSERT is off again, so another table may switch it on.
             Scalar("set identity_insert dbo.[KeepB] on");
             // The pooled session still has it on for KeepB: BulkCopy switches it off and copies.
             dt.Rows[0]["Id"] = 42;
+            dt.Rows[0]["Photo"] = DBNull.Value;
             SqlSyncHelper.BulkCopy(m_conn, dt, "KeepA", true);
             Assert.Equal("x", Scalar("select Name from dbo.[KeepA] where Id = 42"));
+            Assert.Equal(DBNull.Value, Scalar("select Photo from dbo.[KeepA] where Id = 42"));
         }
     }
 }
