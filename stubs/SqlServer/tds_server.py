@@ -4,8 +4,8 @@
 It speaks as much of TDS 7.4 (MS-TDS) as System.Data.SqlClient under Mono uses for ExecuteScalar
 and SqlBulkCopy, keeps its tables in an in-memory SQLite database, and applies the identity rules
 of SQL Server with the messages of a Chinese-language server (errors 8102 and 8107).
-A datetime parameter is stored as text "yyyy-MM-dd HH:mm:ss.fff"; a decimal keeps the 15
-significant digits that SQLite's NUMERIC affinity keeps.
+A datetime parameter or bulk-loaded value is stored as text "yyyy-MM-dd HH:mm:ss.fff"; a decimal
+keeps the 15 significant digits that SQLite's NUMERIC affinity keeps.
 Usage: tds_server.py PORT   (listens on 127.0.0.1; any login is accepted)
 """
 import datetime
@@ -84,6 +84,11 @@ def type_info(decl, table):
         return b"\x26\x04"
     if decl.startswith("float") or decl.startswith("real"):
         return b"\x6d\x08"
+    if decl.startswith("datetime"):
+        return b"\x6f\x08"
+    if decl.startswith("decimal") or decl.startswith("numeric"):
+        size = [int(n) for n in re.findall(r"\d+", decl)]
+        return b"\x6a\x11" + bytes((size + [18, 0][len(size):])[:2])
     if decl.startswith("image"):
         return b"\x22" + struct.pack("<I", 0x7FFFFFFF) + b"\x02" + us_varchar("dbo") + us_varchar(table)
     if "binary" in decl:
