@@ -90,6 +90,7 @@ namespace Torlero.CSharp.Common.Tests
                 server.Start(port, "srv");
                 Assert.True(SpinWait.SpinUntil(() => client.Connected, 15000));
                 // The retries kept the local endpoint that Start was given.
+                Assert.True(SpinWait.SpinUntil(() => server.TcpServers["srv"].ClientsCache.Count == 1, 5000));
                 Assert.Equal("127.0.0.1:" + localPort, server.TcpServers["srv"].ClientsCache.Keys.Single());
 
                 server.Stop();
