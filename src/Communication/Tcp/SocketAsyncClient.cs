@@ -432,11 +432,15 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 if (m_clientInfo == null) return;
 
                 // Empty queue: setting SendEvent marks "no send running", so the next SendAsync
-                // sends directly.
-                if (m_clientInfo.SendCount() <= 0)
+                // sends directly. SendAsync's lock keeps a buffer from being queued between the
+                // test and the Set, where no send would take it out before later ones.
+                lock (m_clientInfo.SendEvent)
                 {
-                    m_clientInfo.SendEvent.Set();
-                    return;
+                    if (m_clientInfo.SendCount() <= 0)
+                    {
+                        m_clientInfo.SendEvent.Set();
+                        return;
+                    }
                 }
 
                 // SendEvent stays reset while the queued buffer goes out.

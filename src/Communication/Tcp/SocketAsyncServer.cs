@@ -294,11 +294,16 @@ namespace Torlero.CSharp.Common.Communication.Tcp
 
             try
             {
-                // Empty queue: setting SendEvent lets the next SendAsync send directly.
-                if (client.SendCount() <= 0)
+                // Empty queue: setting SendEvent lets the next SendAsync send directly. SendAsync's
+                // lock keeps a buffer from being queued between the test and the Set, where no
+                // send would take it out before later ones.
+                lock (client.SendEvent)
                 {
-                    client.SendEvent.Set();
-                    return;
+                    if (client.SendCount() <= 0)
+                    {
+                        client.SendEvent.Set();
+                        return;
+                    }
                 }
 
                 byte[] buff = client.Dequeque();
@@ -356,15 +361,18 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 Buffer.BlockCopy(buffer, offset, sendData, 0, size);
 
                 // Not signalled means a send is running for this client. The data is queued, and
-                // true means accepted, not sent.
-                if (!client.SendEvent.WaitOne(0))
+                // true means accepted, not sent. Locking makes the test and the reset one step.
+                lock (client.SendEvent)
                 {
-                    client.Enqueque(sendData);
-                    return true;
-                }
-                else
-                {
-                    client.SendEvent.Reset();
+                    if (!client.SendEvent.WaitOne(0))
+                    {
+                        client.Enqueque(sendData);
+                        return true;
+                    }
+                    else
+                    {
+                        client.SendEvent.Reset();
+                    }
                 }
 
                 client.SendAsyncEvent.SetBuffer(sendData, 0, sendData.Length);
@@ -456,7 +464,10 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 m_readWritePool.Push(client.RecvAsyncEvent);
                 m_readWritePool.Push(client.SendAsyncEvent);
 
-                m_clientDic.Remove(socket);
+                lock (m_clientDic)
+                {
+                    m_clientDic.Remove(socket);
+                }
                 // Runs once per registered client because the entry is removed first. It lets a
                 // ProcessAccept waiting in WaitOne continue.
                 m_acceptedClientsSemaphore.Release();
@@ -498,12 +509,24 @@ namespace Torlero.CSharp.Common.Communication.Tcp
 
             // Clients are closed directly, without OnConnectClosed or a semaphore release. Their
             // failed completions reach CloseClientSocket, which returns because m_disposed is set.
-            foreach (KeyValuePair<Socket, ClientInfo> singleClient in m_clientDic)
+            // A CloseClientSocket that began before Dispose removes its client under the same
+            // lock, so it waits for the loop or finds the dictionary cleared.
+            lock (m_clientDic)
             {
-                singleClient.Key.Shutdown(SocketShutdown.Both);
-                singleClient.Key.Close();
+                foreach (KeyValuePair<Socket, ClientInfo> singleClient in m_clientDic)
+                {
+                    // As in CloseClientSocket, Shutdown can throw on a reset or finalized socket.
+                    try
+                    {
+                        singleClient.Key.Shutdown(SocketShutdown.Both);
+                        singleClient.Key.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                m_clientDic.Clear();
             }
-            m_clientDic.Clear();
 
             // The finalizer path closes sockets only.
             if (disposing)
