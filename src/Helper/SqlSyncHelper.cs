@@ -116,6 +116,11 @@ namespace Torlero.CSharp.Common.Helper
 
                     DbHelperFactory.GetDb(DbType.SQLSERVER).ExecuteScalar(sqlconnstring, CommandType.Text, sqlStr, para.ToArray());/*忽略主键*/
                 }
+                else
+                {
+                    // Any other failure reaches the caller, so it does not take the row as updated.
+                    throw;
+                }
             }
         }
 
@@ -177,8 +182,8 @@ namespace Torlero.CSharp.Common.Helper
                         string[] onArray = onStr.Split('.');
                         string[] closeArray = closeStr.Split('.');
                         // Only when the tables differ is the other table switched off and the copy
-                        // retried. Any other error, or the same table, ends the loop without
-                        // raising the error.
+                        // retried. Any other error, or the same table, ends the loop and reaches
+                        // the caller.
                         if (onArray[onArray.Length - 1] != closeArray[closeArray.Length - 1])
                         {
                             string sqlStr = $"set identity_insert dbo.[{onArray[onArray.Length - 1].Replace("]", "]]")}] off";
@@ -187,6 +192,7 @@ namespace Torlero.CSharp.Common.Helper
                             continue;
                         }
                     }
+                    throw;
                 }
                 break;
             }

@@ -119,6 +119,8 @@ namespace Torlero.CSharp.Common.Tests
 
             Assert.Equal("b", Scalar("select Name from dbo.[Ident] where Code = 1"));
             Assert.Equal(1, Scalar("select Id from dbo.[Ident] where Code = 1"));
+            // Any other failure reaches the caller.
+            Assert.Throws<SqlException>(() => SqlSyncHelper.ParameterUpdateSync(m_conn, "Missing", dt.Rows[0], new[] { "Code" }, new Dictionary<string, string> { { "Name", "nvarchar" } }));
         }
 
         private static DataTable Rows(params object[][] rows)
@@ -143,6 +145,7 @@ namespace Torlero.CSharp.Common.Tests
             Assert.Equal(2, Scalar("select count(*) from dbo.[Bulk]"));
             Assert.Equal("y", Scalar("select Name from dbo.[Bulk] where Code = 2"));
             Assert.Equal(2, Scalar("select Id from dbo.[Bulk] where Code = 2"));
+            Assert.ThrowsAny<Exception>(() => SqlSyncHelper.BulkCopy(m_conn, Rows(new object[] { "z", 70, 3 }), "Missing", false));
         }
 
         [Fact]
