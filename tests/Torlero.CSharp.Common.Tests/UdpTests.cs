@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Reflection;
@@ -34,6 +35,11 @@ namespace Torlero.CSharp.Common.Tests
 
             var udp = typeof(UdpTransportLayer).GetField("_udp", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(a);
             var thread = (Thread)typeof(Udp).GetField("m_workThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(udp);
+            // A host name is no address, so Start throws, and Stop after it is safe.
+            var c = new UdpTransportLayer((data, source) => { });
+            Assert.Throws<FormatException>(() => c.Start("localhost", portB));
+            Assert.True(c._isStopped);
+            c.Stop();
             a.Stop();
             b.Stop();
             Assert.True(a._isStopped);

@@ -64,7 +64,7 @@ namespace Torlero.CSharp.Common.Communication.Udp
         public void Start(string localIp, int localPort)
         {
             IPEndPoint ip = null;
-            // Parse and bind failures are swallowed; the worker thread then never starts.
+            // Parse and bind failures reach the caller; the worker thread then never starts.
             try
             {
                 ip = new IPEndPoint(IPAddress.Parse(localIp), localPort);
@@ -74,6 +74,7 @@ namespace Torlero.CSharp.Common.Communication.Udp
             }
             catch
             {
+                throw;
             }
         }
 
@@ -86,9 +87,9 @@ namespace Torlero.CSharp.Common.Communication.Udp
         public void Stop()
         {
             // Abort raises ThreadAbortException in Run. It is logged there and rethrown at the end
-            // of the catch, which ends the loop. The client is closed after that.
+            // of the catch, which ends the loop. The client is closed after that, if Start made one.
             m_workThread.Abort();
-            this._udpClient.Close();
+            this._udpClient?.Close();
         }
         #endregion
         #region private thread

@@ -16,7 +16,7 @@ namespace Torlero.CSharp.Common.Communication.Udp
         private Udp _udp;
         private System.Action<byte[], EndPoint> _RX;
         /// <summary>
-        /// This is set by Start and Stop only; it does not confirm that the socket actually bound.
+        /// This is set by Start, once the socket is bound, and by Stop.
         /// </summary>
         public bool _isStopped = true;
          
@@ -46,10 +46,8 @@ namespace Torlero.CSharp.Common.Communication.Udp
         /// <param name="remotePort"></param>
         public  void Start(string localIp, int localPort,string remoteIp="",int remotePort=-1)
         {
-            // The flag is set before binding, and Udp.Start swallows bind failures, so false here
-            // does not prove data is being received.
-            _isStopped = false;
-            // A new Udp is made on every Start; any previous instance is not stopped here.
+            // A new Udp is made on every Start; any previous instance is stopped first.
+            Stop();
             _udp = new Udp();
             _udp.DataReceived += US_DataReceived;
             // Both a remote IP and a port are needed for Send(byte[]) to reach anyone; without
@@ -59,6 +57,8 @@ namespace Torlero.CSharp.Common.Communication.Udp
                 _udp.SetRemote(remoteIp, remotePort);
             }
             _udp.Start(localIp, localPort);
+            // Udp.Start throws on a bind failure, so false here means the socket is bound.
+            _isStopped = false;
         }
 
         /// <summary>
