@@ -42,6 +42,11 @@ namespace Torlero.CSharp.Common.Tests
             var serverRx = new BlockingCollection<string>();
             var server = new TcpServerTransportLayer((data, from, id) => serverRx.Add(id + ":" + Encoding.UTF8.GetString(data)));
             server.Start(port, "srv");
+            // A server that cannot listen is not kept, so its id can be started again.
+            server.Start(port, "again");
+            Assert.False(server.TcpServers.ContainsKey("again"));
+            server.Start(FreePort(), "again");
+            Assert.True(server.TcpServers.ContainsKey("again"));
             var rx1 = new BlockingCollection<string>();
             var rx2 = new BlockingCollection<string>();
             var client1 = Client(rx1);
@@ -107,6 +112,7 @@ namespace Torlero.CSharp.Common.Tests
         {
             private readonly MemoryStream m_received = new MemoryStream();
             public readonly List<Socket> Sockets = new List<Socket>();
+            public bool ThrowOnReceive;
 
             public void OnConnected(Socket from, string id)
             {
@@ -119,6 +125,7 @@ namespace Torlero.CSharp.Common.Tests
 
             public void OnReceived(byte[] buffer, int offset, int count, Socket from, string id)
             {
+                if (ThrowOnReceive) throw new InvalidOperationException();
                 lock (this) m_received.Write(buffer, offset, count);
             }
 
@@ -167,6 +174,62 @@ namespace Torlero.CSharp.Common.Tests
                 {
                     Assert.False(server.Send(stranger, expected, 0, 1));
                 }
+
+                // A handler that throws closes that client, which then connects again.
+                serverHandler.ThrowOnReceive = true;
+                Assert.True(client.SendAsync(expected, 0, 1));
+                Assert.True(SpinWait.SpinUntil(() => serverHandler.Sockets.Count == 2, 10000));
+            }
+            new SocketAsyncServer(1, 1024).Dispose();
+        }
+
+        [Fact]
+        public void SocketAsyncServer_HandsAClosedClientsSlotToTheNextClient()
+        {
+            int port = FreePort();
+            var handler = new Recorder();
+            using (var server = new SocketAsyncServer(1, 1024))
+            using (var first = new TcpClient())
+            using (var second = new TcpClient())
+            {
+                Assert.True(server.Start("srv", port, handler));
+                first.Connect(IPAddress.Loopback, port);
+                Assert.True(SpinWait.SpinUntil(() => handler.Sockets.Count == 1, 5000));
+                // The second client waits for the only slot, which closing the first frees.
+                second.Connect(IPAddress.Loopback, port);
+                server.CloseClientSocket(handler.Sockets[0]);
+                Assert.True(SpinWait.SpinUntil(() => handler.Sockets.Count == 2, 5000));
+
+                second.GetStream().Write(new byte[] { 7 }, 0, 1);
+                Assert.True(SpinWait.SpinUntil(() => handler.Received().Length == 1, 5000));
+                Assert.True(server.SendAsync(handler.Sockets[1], new byte[] { 8 }, 0, 1));
+                second.ReceiveTimeout = 5000;
+                Assert.Equal(8, second.GetStream().ReadByte());
+            }
+        }
+
+        [Fact]
+        public void SocketAsyncClient_RefusesABusyLocalPortAndConnectsAgainAfterAReset()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            try
+            {
+                using (var client = new SocketAsyncClient(1024))
+                {
+                    Assert.False(client.Start("cli", "127.0.0.1", port, "127.0.0.1", port, new Recorder()));
+                    Assert.True(client.Start("cli", "127.0.0.1", port, "127.0.0.1", FreePort(), new Recorder()));
+                    var accepted = listener.AcceptSocketAsync();
+                    Assert.True(accepted.Wait(5000));
+                    accepted.Result.LingerState = new LingerOption(true, 0);
+                    accepted.Result.Close();
+                    Assert.True(listener.AcceptSocketAsync().Wait(10000));
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }

@@ -24,6 +24,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
 
         public bool SetBuffer(SocketAsyncEventArgs args)
         {
+            // Clients are set up and closed on different threads, so the free slots are locked.
+            lock (m_freeIndexPool)
             if (m_freeIndexPool.Count > 0)
             {
                 args.SetBuffer(m_buffer, m_freeIndexPool.Pop(), m_perBufferSize);
@@ -44,9 +46,10 @@ namespace Torlero.CSharp.Common.Communication.Tcp
 
         public void FreeBuffer(SocketAsyncEventArgs args)
         {
-            // Only slice-aligned offsets inside the array are pooled. Any other args keep their
-            // buffer unchanged.
-            if (args.Offset >= 0 && args.Offset % m_perBufferSize == 0 &&
+            // Only slice-aligned offsets inside this array are pooled. Any other args, such as one
+            // already freed or one whose SetBuffer failed, keep their buffer unchanged.
+            lock (m_freeIndexPool)
+            if (args.Buffer == m_buffer && args.Offset >= 0 && args.Offset % m_perBufferSize == 0 &&
                 args.Offset <= (m_buffer.Length - m_perBufferSize))
             {
                 m_freeIndexPool.Push(args.Offset);

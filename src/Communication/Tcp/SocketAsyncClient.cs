@@ -209,6 +209,11 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             }
             catch (Exception)
             {
+                // A local endpoint that cannot be parsed or bound makes Start return false. The
+                // socket is closed and cleared, so a later Start can connect.
+                m_connectSocket?.Close();
+                m_connectSocket = null;
+                throw;
             }
             finally
             {
@@ -298,18 +303,11 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                     return;
                 }
 
-                // The receive is posted before m_clientInfo is built, so data can reach the
-                // handler before OnConnected.
                 SocketAsyncEventArgs recvAsyncEvent = m_readWritePool.Pop();
                 // The socket in UserToken lets completions from a replaced socket be told apart
                 // from the current one.
                 recvAsyncEvent.UserToken = m_connectSocket;
                 m_bufferManager.SetBuffer(recvAsyncEvent);
-
-                if (!m_connectSocket.ReceiveAsync(recvAsyncEvent))
-                {
-                    ProcessReceive(recvAsyncEvent);
-                }
 
                 SocketAsyncEventArgs sendAsyncEvent = m_readWritePool.Pop();
                 sendAsyncEvent.UserToken = m_connectSocket;
@@ -318,6 +316,13 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 m_clientInfo = new ClientInfo { Description = m_connectSocket.RemoteEndPoint.ToString(), RecvAsyncEvent = recvAsyncEvent, SendAsyncEvent = sendAsyncEvent };
 
                 m_dataHandler.OnConnected(m_connectSocket, ID);
+
+                // The receive is posted after m_clientInfo is built, so a failed receive can
+                // disconnect, and data reaches the handler only after OnConnected.
+                if (!m_connectSocket.ReceiveAsync(recvAsyncEvent))
+                {
+                    ProcessReceive(recvAsyncEvent);
+                }
             }
             catch (Exception)
             {
@@ -456,8 +461,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             catch (Exception)
             {
                 // SendEvent is set on failure so later SendAsync calls start a send instead of
-                // queueing.
-                m_clientInfo.SendEvent.Set();
+                // queueing. Disconnect may have cleared m_clientInfo meanwhile.
+                m_clientInfo?.SendEvent.Set();
             }
         }
         #endregion
@@ -589,7 +594,15 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 m_readWritePool.Push(m_clientInfo.RecvAsyncEvent);
                 m_readWritePool.Push(m_clientInfo.SendAsyncEvent);
 
-                m_connectSocket.Shutdown(SocketShutdown.Both);
+                // Shutdown throws on a connection already reset by the peer. Close and the clearing
+                // below must still run, or Connect would keep the dead socket.
+                try
+                {
+                    m_connectSocket.Shutdown(SocketShutdown.Both);
+                }
+                catch (Exception)
+                {
+                }
                 m_connectSocket.Close();
 
                 // Clearing the socket lets the next Connect create a new one. Completions for the

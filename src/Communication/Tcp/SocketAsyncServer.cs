@@ -55,7 +55,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             // For example, maxConnections 100 and maxRecvSendSize 4096 give 819200 bytes in 200
             // slots of 4096. Only receive args take a slot.
             m_bufferManager = new SocketAsyncBuffer(maxRecvSendSize * maxConnections * 2, maxRecvSendSize);
-            // Two args per client, popped in ProcessAccept and pushed back in CloseClientSocket.
+            // Two args per client, popped in ProcessAccept and pushed back in CloseClientSocket
+            // (send) and ProcessReceive (receive).
             m_readWritePool = new SocketAsyncEventArgsPool(maxConnections * 2);
 
             for (int i = 0; i < maxConnections * 2; ++i)
@@ -111,6 +112,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             }
             catch (Exception)
             {
+                // A socket that could not bind or listen is closed, so it does not stay open.
+                m_listenSocket?.Close();
                 return false;
             }
         }
@@ -143,8 +146,9 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             try
             {
                 //异步连接 如果该接口以同步方式操作，则返回值为TRUE,完成异步操作，处理负责当前请求的I/O完成端口上的I/O完成数据包，调用回调函数。
+                // A synchronous completion goes through the same SocketError check.
                 if (!m_listenSocket.AcceptAsync(acceptEventArg))
-                    ProcessAccept(acceptEventArg);
+                    OnAcceptCompleted(m_listenSocket, acceptEventArg);
             }
             catch (Exception)
             {
@@ -174,20 +178,19 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         /// <param name="e"></param>
         private void ProcessAccept(SocketAsyncEventArgs e)
         {
+            SocketAsyncEventArgs recvAsyncEvent = null;
             try
             {
-                // With maxConnections clients connected, this thread waits here until
-                // CloseClientSocket releases a slot. Until then no further accept is posted.
+                // With maxConnections clients connected, this thread waits here until a closed
+                // client's receive ends and releases a slot. Until then no further accept is posted.
                 m_acceptedClientsSemaphore.WaitOne();
 
                 // Accept the next connection request
-                SocketAsyncEventArgs recvAsyncEvent = m_readWritePool.Pop();
+                recvAsyncEvent = m_readWritePool.Pop();
                 // The client socket in UserToken is also the m_clientDic key used by ProcessSend
                 // and CloseClientSocket.
                 recvAsyncEvent.UserToken = e.AcceptSocket;
                 m_bufferManager.SetBuffer(recvAsyncEvent);
-
-                if (!e.AcceptSocket.ReceiveAsync(recvAsyncEvent)) ProcessReceive(recvAsyncEvent);
 
                 SocketAsyncEventArgs sendAsyncEvent = m_readWritePool.Pop();
                 sendAsyncEvent.UserToken = e.AcceptSocket;
@@ -200,11 +203,26 @@ namespace Torlero.CSharp.Common.Communication.Tcp
 
                 m_dataHandler.OnConnected(e.AcceptSocket, ID);
 
+                // The receive is posted once the client is registered and announced, so a failed
+                // receive finds it to close and data never comes before OnConnected.
+                if (!e.AcceptSocket.ReceiveAsync(recvAsyncEvent)) ProcessReceive(recvAsyncEvent);
+
                 // Posting the next accept last keeps exactly one accept outstanding.
                 Accept(e);
             }
             catch (Exception)
             {
+                // A client that fails here, for example when OnConnected throws, is closed. Its
+                // receive was never posted, so its receive args and slot are returned here. The
+                // next accept is still posted.
+                CloseClientSocket(e.AcceptSocket);
+                if (recvAsyncEvent != null)
+                {
+                    m_bufferManager?.FreeBuffer(recvAsyncEvent);
+                    m_readWritePool?.Push(recvAsyncEvent);
+                    m_acceptedClientsSemaphore?.Release();
+                }
+                Accept(e);
             }            
         }
         #endregion
@@ -250,6 +268,12 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 {
                     //异常断开处理;
                     CloseClientSocket(theSocket);
+                    // Only now has the receive ended, so its args and buffer slot go back to the
+                    // pool here, also when a send failure closed the client first. Releasing the
+                    // connection slot last lets a ProcessAccept waiting in WaitOne continue.
+                    m_bufferManager.FreeBuffer(e);
+                    m_readWritePool.Push(e);
+                    m_acceptedClientsSemaphore.Release();
                     return;
                 }
 
@@ -267,6 +291,13 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             }
             catch (Exception)
             {
+                // A handler that throws, or a receive that cannot be posted again, ends the receive
+                // loop, so the client is closed and its args and slot returned as after a failed
+                // receive.
+                CloseClientSocket(e.UserToken as Socket);
+                m_bufferManager?.FreeBuffer(e);
+                m_readWritePool?.Push(e);
+                m_acceptedClientsSemaphore?.Release();
             }
         }
 
@@ -453,28 +484,33 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             }
 
             ClientInfo client = null;
-            if (!m_clientDic.TryGetValue(socket, out client)) return;
 
             try
             {
+                // Looking up and removing under one lock lets only one of two concurrent calls for
+                // the same socket go on.
+                lock (m_clientDic)
+                {
+                    if (!m_clientDic.TryGetValue(socket, out client)) return;
+                    m_clientDic.Remove(socket);
+                }
+
                 // The handler is notified while the socket is still open.
                 m_dataHandler.OnConnectClosed(socket, ID);
 
-                m_bufferManager.FreeBuffer(client.RecvAsyncEvent);
-                m_readWritePool.Push(client.RecvAsyncEvent);
+                // The receive args and the connection slot are returned in ProcessReceive, once the
+                // receive that closing the socket fails has ended.
                 m_readWritePool.Push(client.SendAsyncEvent);
 
-                lock (m_clientDic)
+                // Comes after the pool return, so that still happens if Shutdown throws on an
+                // already reset socket, and Close still runs then.
+                try
                 {
-                    m_clientDic.Remove(socket);
+                    socket.Shutdown(SocketShutdown.Both);
                 }
-                // Runs once per registered client because the entry is removed first. It lets a
-                // ProcessAccept waiting in WaitOne continue.
-                m_acceptedClientsSemaphore.Release();
-
-                // Comes after the pool return and Release, so those still happen if Shutdown
-                // throws on an already reset socket.
-                socket.Shutdown(SocketShutdown.Both);
+                catch (Exception)
+                {
+                }
                 socket.Close();
             }
             catch (Exception)
@@ -504,8 +540,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             m_disposed = true;
 
             // Closing the listen socket fails the pending accept, and Accept then returns because
-            // m_disposed is set.
-            m_listenSocket.Close();
+            // m_disposed is set. A server never started has none.
+            m_listenSocket?.Close();
 
             // Clients are closed directly, without OnConnectClosed or a semaphore release. Their
             // failed completions reach CloseClientSocket, which returns because m_disposed is set.

@@ -60,8 +60,9 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             // Start does not wait for the connection. Connected becomes true only when OnConnected
             // is called.
             _isStopped = false;
-            // A new SocketAsyncClient is created on every Start; the previous one is not disposed
-            // here.
+            // A new SocketAsyncClient is created on every Start; the previous one is disposed
+            // first, so its socket does not stay open.
+            m_tcpClient.SocketClient?.Dispose();
             m_tcpClient.SocketClient = new SocketAsyncClient(_maxTransferBufferSize);
             if (!m_tcpClient.SocketClient.Start(clientId, ip, port, this))
             {
@@ -81,6 +82,7 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         public void Start(string ip, int port, string localIp, int localPort, string clientId)
         {
             _isStopped = false;
+            m_tcpClient.SocketClient?.Dispose();
             m_tcpClient.SocketClient = new SocketAsyncClient(_maxTransferBufferSize);
             if (!m_tcpClient.SocketClient.Start(clientId, ip, port, localIp, localPort, this))
             {

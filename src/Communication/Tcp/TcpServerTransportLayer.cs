@@ -86,7 +86,13 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 ClientsCache = new Dictionary<string, Socket>()
             });
 
-            tcpServer.Start(id,port, this);
+            // A server that cannot listen, for example on a port in use, is taken out again, so the
+            // id can be started later.
+            if (!tcpServer.Start(id,port, this))
+            {
+                TcpServers.Remove(id);
+                tcpServer.Dispose();
+            }
         }
 
         /// <summary>
@@ -122,7 +128,11 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             if (!TcpServers.ContainsKey(id))
                 return;
             // A client that fails is closed and logged; the remaining clients still get the data.
-            foreach (var socket in TcpServers[id].ClientsCache.Values)
+            // The loop runs over a copy, because closing a client removes it from the cache.
+            List<Socket> sockets;
+            lock (TcpServers)
+                sockets = TcpServers[id].ClientsCache.Values.ToList();
+            foreach (var socket in sockets)
             {
                 try
                 {
@@ -169,11 +179,13 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         public void OnConnected(Socket from, string id)
         {
             // Connections for an id that is not registered are not recorded, so their data is
-            // later ignored in OnReceived.
-            if (!TcpServers.ContainsKey(id))
-                return;
+            // later ignored in OnReceived. The test is under the lock that Stop takes to clear.
             lock (TcpServers)
+            {
+                if (!TcpServers.ContainsKey(id))
+                    return;
                 TcpServers[id].ClientsCache.Add(from.RemoteEndPoint.ToString(), from);
+            }
 
             Log.Log.LogInfo(string.Format("accept {0} connection from {1}.", id, from.RemoteEndPoint.ToString()));
 
@@ -188,11 +200,12 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         /// <param name="id"></param>
         public void OnConnectClosed(Socket socket, string id)
         {
-
-            if (!TcpServers.ContainsKey(id))
-                return;
             lock (TcpServers)
+            {
+                if (!TcpServers.ContainsKey(id))
+                    return;
                 TcpServers[id].ClientsCache.Remove(socket.RemoteEndPoint.ToString());
+            }
             Log.Log.LogInfo(string.Format("{0} connection from {1} exit.", id, socket.RemoteEndPoint.ToString()));
 
         }
@@ -220,14 +233,18 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 return;
             }
 
-            if (!TcpServers.ContainsKey(id))
-                return;
             // find the socket
             Socket socket;
-            // Data is delivered only from sockets that OnConnected recorded.
-            if (!TcpServers[id].ClientsCache.TryGetValue(from.RemoteEndPoint.ToString(), out socket))
+            // Data is delivered only from sockets that OnConnected recorded. The cache is read
+            // under the lock that its writers take.
+            lock (TcpServers)
             {
-                return;
+                if (!TcpServers.ContainsKey(id))
+                    return;
+                if (!TcpServers[id].ClientsCache.TryGetValue(from.RemoteEndPoint.ToString(), out socket))
+                {
+                    return;
+                }
             }
             List<byte> bufferList = new List<byte>();
             bufferList.AddRange(Helper.Helper.SubBytes(buffer, offset, count));
