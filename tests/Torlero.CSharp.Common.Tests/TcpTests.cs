@@ -190,19 +190,23 @@ namespace Torlero.CSharp.Common.Tests
             var handler = new Recorder();
             using (var server = new SocketAsyncServer(1, 1024))
             using (var first = new TcpClient())
+            using (var reset = new TcpClient())
             using (var second = new TcpClient())
             {
                 Assert.True(server.Start("srv", port, handler));
                 first.Connect(IPAddress.Loopback, port);
                 Assert.True(SpinWait.SpinUntil(() => handler.Sockets.Count == 1, 5000));
-                // The second client waits for the only slot, which closing the first frees.
+                // The next clients wait for the only slot, which closing the first frees. One of
+                // them resets while it waits, and must leave the slot and args to the other.
+                reset.Connect(IPAddress.Loopback, port);
+                reset.Client.LingerState = new LingerOption(true, 0);
+                reset.Close();
                 second.Connect(IPAddress.Loopback, port);
                 server.CloseClientSocket(handler.Sockets[0]);
-                Assert.True(SpinWait.SpinUntil(() => handler.Sockets.Count == 2, 5000));
 
                 second.GetStream().Write(new byte[] { 7 }, 0, 1);
                 Assert.True(SpinWait.SpinUntil(() => handler.Received().Length == 1, 5000));
-                Assert.True(server.SendAsync(handler.Sockets[1], new byte[] { 8 }, 0, 1));
+                Assert.True(server.SendAsync(handler.Sockets.Last(), new byte[] { 8 }, 0, 1));
                 second.ReceiveTimeout = 5000;
                 Assert.Equal(8, second.GetStream().ReadByte());
             }

@@ -290,6 +290,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         /// <param name="e"></param>
         private void ProcessConnect(SocketAsyncEventArgs e)
         {
+            Socket theSocket = m_connectSocket;
+            SocketAsyncEventArgs recvAsyncEvent = null, sendAsyncEvent = null;
             try
             {
                 // A synchronous completion comes here without a SocketError check, so Connected
@@ -303,13 +305,13 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                     return;
                 }
 
-                SocketAsyncEventArgs recvAsyncEvent = m_readWritePool.Pop();
+                recvAsyncEvent = m_readWritePool.Pop();
                 // The socket in UserToken lets completions from a replaced socket be told apart
                 // from the current one.
                 recvAsyncEvent.UserToken = m_connectSocket;
                 m_bufferManager.SetBuffer(recvAsyncEvent);
 
-                SocketAsyncEventArgs sendAsyncEvent = m_readWritePool.Pop();
+                sendAsyncEvent = m_readWritePool.Pop();
                 sendAsyncEvent.UserToken = m_connectSocket;
 
                 // SendAsync and Send return false until this is set.
@@ -326,6 +328,24 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             }
             catch (Exception)
             {
+                // A failure before m_clientInfo is set, such as RemoteEndPoint throwing for a
+                // connection the server has already reset, leaves Disconnect nothing to tear down.
+                // The args go back to the pool and the socket is closed and cleared here, so
+                // Connect makes a new one.
+                lock (m_lock)
+                {
+                    if (!m_disposed && m_clientInfo == null && theSocket != null && theSocket == m_connectSocket)
+                    {
+                        if (recvAsyncEvent != null)
+                        {
+                            m_bufferManager.FreeBuffer(recvAsyncEvent);
+                            m_readWritePool.Push(recvAsyncEvent);
+                        }
+                        if (sendAsyncEvent != null) m_readWritePool.Push(sendAsyncEvent);
+                        m_connectSocket.Close();
+                        m_connectSocket = null;
+                    }
+                }
                 Disconnect();
                 Connect();
             }

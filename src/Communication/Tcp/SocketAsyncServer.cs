@@ -178,7 +178,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         /// <param name="e"></param>
         private void ProcessAccept(SocketAsyncEventArgs e)
         {
-            SocketAsyncEventArgs recvAsyncEvent = null;
+            SocketAsyncEventArgs recvAsyncEvent = null, sendAsyncEvent = null;
+            ClientInfo client = null;
             try
             {
                 // With maxConnections clients connected, this thread waits here until a closed
@@ -192,10 +193,10 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 recvAsyncEvent.UserToken = e.AcceptSocket;
                 m_bufferManager.SetBuffer(recvAsyncEvent);
 
-                SocketAsyncEventArgs sendAsyncEvent = m_readWritePool.Pop();
+                sendAsyncEvent = m_readWritePool.Pop();
                 sendAsyncEvent.UserToken = e.AcceptSocket;
 
-                ClientInfo client = new ClientInfo { Description = e.AcceptSocket.RemoteEndPoint.ToString(), RecvAsyncEvent = recvAsyncEvent, SendAsyncEvent = sendAsyncEvent };
+                client = new ClientInfo { Description = e.AcceptSocket.RemoteEndPoint.ToString(), RecvAsyncEvent = recvAsyncEvent, SendAsyncEvent = sendAsyncEvent };
                 lock (m_clientDic)
                 {
                     m_clientDic.Add(e.AcceptSocket, client);
@@ -214,8 +215,15 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             {
                 // A client that fails here, for example when OnConnected throws, is closed. Its
                 // receive was never posted, so its receive args and slot are returned here. The
-                // next accept is still posted.
+                // next accept is still posted. A client that fails before it is registered, such as
+                // when RemoteEndPoint throws for a connection already reset, is not found by
+                // CloseClientSocket, so its send args go back and its socket is closed here.
                 CloseClientSocket(e.AcceptSocket);
+                if (client == null)
+                {
+                    if (sendAsyncEvent != null) m_readWritePool?.Push(sendAsyncEvent);
+                    e.AcceptSocket?.Close();
+                }
                 if (recvAsyncEvent != null)
                 {
                     m_bufferManager?.FreeBuffer(recvAsyncEvent);
