@@ -14,98 +14,86 @@ namespace Torlero.CSharp.Common.Log
 
 		public static void LogInfo(string content)
 		{
-			lock (SystemLog.s_instance)
+			lock (s_instance)
 			{
 				try
 				{
-					Torlero.CSharp.Common.Log.SystemLog.s_instance.WriteLine(Torlero.CSharp.Common.Log.SystemLog.s_instance.GetLogPath(), "Info ", content);
-					return;
+					s_instance.WriteLine(s_instance.GetLogPath(), "Info ", content);
 				}
 				catch
 				{
-					return;
 				}
 			}
 		}
 
 		public static void LogDebug(string content)
 		{
-			lock (SystemLog.s_instance)
+			lock (s_instance)
 			{
 				try
 				{
-					Torlero.CSharp.Common.Log.SystemLog.s_instance.WriteLine(Torlero.CSharp.Common.Log.SystemLog.s_instance.GetLogPath(), "Debug", content);
-					return;
+					s_instance.WriteLine(s_instance.GetLogPath(), "Debug", content);
 				}
 				catch
 				{
-					return;
 				}
 			}
 		}
 
 		public static void LogWarning(string content)
 		{
-			lock (SystemLog.s_instance)
+			lock (s_instance)
 			{
 				try
 				{
-					Torlero.CSharp.Common.Log.SystemLog.s_instance.WriteLine(Torlero.CSharp.Common.Log.SystemLog.s_instance.GetLogPath(), "Warn ", content);
-					return;
+					s_instance.WriteLine(s_instance.GetLogPath(), "Warn ", content);
 				}
 				catch
 				{
-					return;
 				}
 			}
 		}
 
 		public static void LogError(string content)
 		{
-			lock (SystemLog.s_instance)
+			lock (s_instance)
 			{
 				try
 				{
-					Torlero.CSharp.Common.Log.SystemLog.s_instance.WriteLine(Torlero.CSharp.Common.Log.SystemLog.s_instance.GetLogPath(), "Error", content);
-					return;
+					s_instance.WriteLine(s_instance.GetLogPath(), "Error", content);
 				}
 				catch
 				{
-					return;
 				}
 			}
 		}
 
 		public static void LogException(Exception ex)
 		{
-			lock (SystemLog.s_instance)
+			lock (s_instance)
 			{
 				try
 				{
-					string exLogPath = Torlero.CSharp.Common.Log.SystemLog.s_instance.GetLogPath();
-					Torlero.CSharp.Common.Log.SystemLog.s_instance.WriteLine(exLogPath, "Excep", ex.Message);
-					Torlero.CSharp.Common.Log.SystemLog.s_instance.WriteText(exLogPath, ex.StackTrace);
-					return;
+					string exLogPath = s_instance.GetLogPath();
+					s_instance.WriteLine(exLogPath, "Excep", ex.Message);
+					s_instance.WriteText(exLogPath, ex.StackTrace);
 				}
 				catch
 				{
-					return;
 				}
 			}
 		}
 
 		public static void LogText(string content)
 		{
-			lock (SystemLog.s_instance)
+			lock (s_instance)
 			{
 				try
 				{
-					Torlero.CSharp.Common.Log.SystemLog.s_instance.WriteText(Torlero.CSharp.Common.Log.SystemLog.s_instance.GetLogPath(), content);
-					return;
+					s_instance.WriteText(s_instance.GetLogPath(), content);
 				}
 				catch
 				{
-					return;
 				}
 			}
 		}
