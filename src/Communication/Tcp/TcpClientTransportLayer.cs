@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using Torlero.CSharp.Common.Helper;
+using Torlero.CSharp.Common.Other;
 using System.Linq;
 
 namespace Torlero.CSharp.Common.Communication.Tcp
@@ -31,7 +32,7 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         /// <summary>
         /// the max transfer buffer size
         /// </summary>
-        private int _maxTransferBufferSize = 2048;
+        private int _maxTransferBufferSize = Constants.C_MaxTansferDataSize;
         #endregion
         #region ctor
         /// <summary>
@@ -39,7 +40,7 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         /// </summary>
         /// <param name="RX"></param>
         /// <param name="maxTransferBufferSize"></param>
-        public TcpClientTransportLayer(System.Action<byte[], Socket, string> RX, int maxTransferBufferSize = 2048)
+        public TcpClientTransportLayer(System.Action<byte[], Socket, string> RX, int maxTransferBufferSize = Constants.C_MaxTansferDataSize)
         {
             m_tcpClient = new TcpClient();
             _RX = RX;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using Torlero.CSharp.Common.Helper;
+using Torlero.CSharp.Common.Other;
 using System.Linq;
 
 namespace Torlero.CSharp.Common.Communication.Tcp
@@ -41,19 +42,19 @@ namespace Torlero.CSharp.Common.Communication.Tcp
         /// <summary>
         /// the max transfer buffer size
         /// </summary>
-        private int _maxTransferBufferSize = 2048;
+        private int _maxTransferBufferSize = Constants.C_MaxTansferDataSize;
         /// <summary>
         /// the max connect counts
         /// </summary>
-        private int _maxConnectCounts = 256;
+        private int _maxConnectCounts = Constants.C_MaxConnectCounts;
         #endregion
         #region ctor
         /// <summary>
         /// ctor 
         /// initilaize the tcp server collection
         /// </summary>
-        public TcpServerTransportLayer(System.Action<byte[], Socket, string> RX, int maxConnectCounts = 256,
-            int maxTransferBufferSize = 2048)
+        public TcpServerTransportLayer(System.Action<byte[], Socket, string> RX, int maxConnectCounts = Constants.C_MaxConnectCounts,
+            int maxTransferBufferSize = Constants.C_MaxTansferDataSize)
         {
             _RX = RX;
             _maxConnectCounts = maxConnectCounts;
