@@ -216,18 +216,13 @@ namespace Torlero.CSharp.Common.Communication.Tcp
             {
                 return;
             }
-            List<byte> bufferList = null;
             if (m_tcpClient.ClientsCache == null)
             {
                 return;
             }
-            bufferList = new List<byte>();
-            bufferList.AddRange(Helper.Helper.SubBytes(buffer, offset, count));
             //call the rx handle function
-            var data = bufferList.ToArray();
             // The handler runs on whichever thread the socket layer calls OnReceived from.
-            _RX(data, from, id);
-            if (bufferList.Count != 0) bufferList.Clear();
+            _RX(Helper.Helper.SubBytes(buffer, offset, count), from, id);
         }
 
         /// <summary>

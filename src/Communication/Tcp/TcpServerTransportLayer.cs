@@ -247,12 +247,8 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                     return;
                 }
             }
-            List<byte> bufferList = new List<byte>();
-            bufferList.AddRange(Helper.Helper.SubBytes(buffer, offset, count));
-            var data = bufferList.ToArray();
             //call the rx handle function
-            _RX(data, from, id);
-            if (bufferList.Count != 0) bufferList.Clear();
+            _RX(Helper.Helper.SubBytes(buffer, offset, count), from, id);
 
         }
 

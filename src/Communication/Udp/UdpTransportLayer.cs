@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Collections.Generic;
 using Torlero.CSharp.Common.Helper;
 using Torlero.CSharp.Common.Log;
 
@@ -93,14 +92,9 @@ namespace Torlero.CSharp.Common.Communication.Udp
             if(buffer==null ||buffer.Length==0)
                 return;
             //subbytes
-            var dataList=new List<byte>();
             // The copy gives the handler an array it owns.
-            dataList.AddRange(Helper.Helper.SubBytes(buffer, 0,count));
-                var data = dataList.ToArray();
-                //call the rx handle function
-                _RX(data, from);
-                if (dataList.Count != 0) dataList.Clear();
-            
+            //call the rx handle function
+            _RX(Helper.Helper.SubBytes(buffer, 0,count), from);
         }
         /// <summary>
         /// decode the TX raw data

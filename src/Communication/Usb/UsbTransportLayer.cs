@@ -1,7 +1,6 @@
 using System;
 using LibUsbDotNet;
 using LibUsbDotNet.Main;
-using System.Collections.Generic;
 using Torlero.CSharp.Common.Helper;
 using LibUsbDotNet.DeviceNotify;
 
@@ -208,12 +207,8 @@ namespace Torlero.CSharp.Common.Communication.Usb
             // length rather than the whole endpoint buffer.
             if (e.Buffer == null || e.Buffer.Length == 0 || e.Count <= 0) return;
 
-            List<byte> dataList = new List<byte>();
-            dataList.AddRange(Helper.Helper.SubBytes(e.Buffer, 0, e.Count));
-            var data = dataList.ToArray();
             //call the rx handle function
-            _RX(data, _reader);
-            if (dataList.Count != 0) dataList.Clear();
+            _RX(Helper.Helper.SubBytes(e.Buffer, 0, e.Count), _reader);
         }
 
         /// <summary>
@@ -270,12 +265,8 @@ namespace Torlero.CSharp.Common.Communication.Usb
             if (buffer == null || buffer.Length == 0 || count <= 0)
                 return;
 
-            var dataList = new List<byte>();
-            dataList.AddRange(Helper.Helper.SubBytes(buffer, offset, count));
-            var data = dataList.ToArray();
             //call the rx handle function
-            _RX(data, _reader);
-            if (dataList.Count != 0) dataList.Clear();
+            _RX(Helper.Helper.SubBytes(buffer, offset, count), _reader);
         }
 
         #endregion
