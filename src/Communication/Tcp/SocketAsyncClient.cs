@@ -172,9 +172,6 @@ namespace Torlero.CSharp.Common.Communication.Tcp
 
                 // A null argument makes Connect build the connect args. Retries reuse those args.
                 Connect(null);
-
-                // The finally block still runs and releases the lock.
-                return;
             }
             catch (Exception)
             {
@@ -204,8 +201,6 @@ namespace Torlero.CSharp.Common.Communication.Tcp
                 m_connectSocket.Bind(m_localEndPoint);
 
                 Connect(null);
-
-                return;
             }
             catch (Exception)
             {

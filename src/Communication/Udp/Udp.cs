@@ -51,8 +51,7 @@ namespace Torlero.CSharp.Common.Communication.Udp
         {
             // IPAddress.Parse accepts only an address literal, not a host name, and throws
             // FormatException on bad text.
-            var remoteEp = new IPEndPoint(IPAddress.Parse(remoteIp), remotePort);
-            _remote = remoteEp;
+            _remote = new IPEndPoint(IPAddress.Parse(remoteIp), remotePort);
         }
         /// <summary>
         /// Start the udp source
@@ -63,19 +62,10 @@ namespace Torlero.CSharp.Common.Communication.Udp
         /// <param name="localPort"></param>
         public void Start(string localIp, int localPort)
         {
-            IPEndPoint ip = null;
             // Parse and bind failures reach the caller; the worker thread then never starts.
-            try
-            {
-                ip = new IPEndPoint(IPAddress.Parse(localIp), localPort);
-                this._udpClient = new UdpClient(ip);
-                // The thread starts only after the client exists, so Run never sees a null client.
-                m_workThread.Start();
-            }
-            catch
-            {
-                throw;
-            }
+            this._udpClient = new UdpClient(new IPEndPoint(IPAddress.Parse(localIp), localPort));
+            // The thread starts only after the client exists, so Run never sees a null client.
+            m_workThread.Start();
         }
 
         /// <summary>
