@@ -177,7 +177,6 @@ namespace Torlero.CSharp.Common.Config
                 }
                 w.WriteEndElement();
             }
-            return;
         }
         #endregion
     }

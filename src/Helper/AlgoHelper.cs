@@ -11,7 +11,7 @@ namespace Torlero.CSharp.Common.Helper
 		// Metric to use for distances, here Euclidean distance
 		private static double Dist(double x, double y)
 		{
-			return (System.Math.Abs(x - y));
+			return System.Math.Abs(x - y);
 		}
 
 		// Find list of indecies of distance-based outliers
@@ -58,7 +58,7 @@ namespace Torlero.CSharp.Common.Helper
 				}
 			}
 
-			return (outlierIndList);
+			return outlierIndList;
 		}
 
 		public static double CalcMean(List<double> D) // Mean of distribution.
@@ -69,7 +69,7 @@ namespace Torlero.CSharp.Common.Helper
 			{
 				sum = sum + value;
 			}
-			return (double)(sum / n);
+			return sum / n;
 		}
 
 		public static string EncryptPassword(string cleartext)

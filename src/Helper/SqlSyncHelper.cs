@@ -19,7 +19,6 @@ namespace Torlero.CSharp.Common.Helper
         {
             string sqlStr = string.Empty;
 
-            string[] keysAction = keys;
             string keyUpdate = string.Empty;
             // Builds the SET list. For columns A and B this gives "A = @A,B = @B".
             for (int i = 0; i < tableColumnType.Count; i++)
@@ -34,10 +33,10 @@ namespace Torlero.CSharp.Common.Helper
             string keyWhere = string.Empty;
             // Builds the WHERE clause. For keys Id and Code this gives "Id = @Id and Code =
             // @Code".
-            for (int i = 0; i < keysAction.Length; i++)
+            for (int i = 0; i < keys.Length; i++)
             {
-                keyWhere += string.Format("{0} = {1}", keysAction[i], $"@{keysAction[i]}");
-                if (i < keysAction.Length - 1)
+                keyWhere += string.Format("{0} = {1}", keys[i], $"@{keys[i]}");
+                if (i < keys.Length - 1)
                 {
                     keyWhere += " and ";
                 }
@@ -49,31 +48,31 @@ namespace Torlero.CSharp.Common.Helper
             List<SqlParameter> para = new List<SqlParameter>();
             // The key parameters come first and the column parameters after them. The index i -
             // keys.Length maps the second part back onto tableColumnType.
-            for (int i = 0; i < keysAction.Length + tableColumnType.Count; i++)
+            for (int i = 0; i < keys.Length + tableColumnType.Count; i++)
             {
-                if (i < keysAction.Length)
+                if (i < keys.Length)
                 {
-                    para.Add(new SqlParameter($"@{keysAction[i]}", dr[keysAction[i]]));
+                    para.Add(new SqlParameter($"@{keys[i]}", dr[keys[i]]));
                 }
                 else
                 {
                     // An image column whose value's text is empty is sent as a typed Image DBNull
                     // instead of being cast to byte[]. A plain null value would leave the
                     // parameter type unknown.
-                    if (tableColumnType.ElementAt(i - keysAction.Length).Value.IndexOf("image", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (tableColumnType.ElementAt(i - keys.Length).Value.IndexOf("image", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        if (!string.IsNullOrEmpty(dr[tableColumnType.ElementAt(i - keysAction.Length).Key].ToString()))
+                        if (!string.IsNullOrEmpty(dr[tableColumnType.ElementAt(i - keys.Length).Key].ToString()))
                         {
-                            para.Add(new SqlParameter($"@{tableColumnType.ElementAt(i - keysAction.Length).Key}", (byte[])dr[tableColumnType.ElementAt(i - keysAction.Length).Key]));
+                            para.Add(new SqlParameter($"@{tableColumnType.ElementAt(i - keys.Length).Key}", (byte[])dr[tableColumnType.ElementAt(i - keys.Length).Key]));
                         }
                         else
                         {
-                            para.Add(new SqlParameter($"@{tableColumnType.ElementAt(i - keysAction.Length).Key}", System.Data.SqlDbType.Image) { Value = DBNull.Value });
+                            para.Add(new SqlParameter($"@{tableColumnType.ElementAt(i - keys.Length).Key}", System.Data.SqlDbType.Image) { Value = DBNull.Value });
                         }
                     }
                     else
                     {
-                        para.Add(new SqlParameter($"@{tableColumnType.ElementAt(i - keysAction.Length).Key}", dr[tableColumnType.ElementAt(i - keysAction.Length).Key]));
+                        para.Add(new SqlParameter($"@{tableColumnType.ElementAt(i - keys.Length).Key}", dr[tableColumnType.ElementAt(i - keys.Length).Key]));
                     }
                 }
             }
