@@ -6,19 +6,19 @@ namespace Torlero.CSharp.Common.Other
 	{
 		private BackgroundWorker bWorker;
 
-		private DoWorkEventHandler DWEH;
+		private DoWorkEventHandler doWorkHandler;
 
-		private RunWorkerCompletedEventHandler RWCEH;
+		private RunWorkerCompletedEventHandler runWorkerCompletedHandler;
 
 		public AsyncWork(DoWorkEventHandler bWorker_DoWork, RunWorkerCompletedEventHandler bWorker_RunWorkerCompleted)
 		{
 			this.bWorker = new BackgroundWorker();
 
-			DWEH = new DoWorkEventHandler(bWorker_DoWork);
-			this.bWorker.DoWork += this.DWEH;
+			doWorkHandler = new DoWorkEventHandler(bWorker_DoWork);
+			this.bWorker.DoWork += this.doWorkHandler;
 
-			RWCEH = new RunWorkerCompletedEventHandler(bWorker_RunWorkerCompleted);
-			this.bWorker.RunWorkerCompleted += this.RWCEH;
+			runWorkerCompletedHandler = new RunWorkerCompletedEventHandler(bWorker_RunWorkerCompleted);
+			this.bWorker.RunWorkerCompleted += this.runWorkerCompletedHandler;
 		}
 
 		public void Start()
@@ -28,8 +28,8 @@ namespace Torlero.CSharp.Common.Other
 
 		public void Stop()
 		{
-			this.bWorker.DoWork -= this.DWEH;
-			this.bWorker.RunWorkerCompleted -= this.RWCEH;
+			this.bWorker.DoWork -= this.doWorkHandler;
+			this.bWorker.RunWorkerCompleted -= this.runWorkerCompletedHandler;
 		}
 	}
 }
